@@ -52,11 +52,11 @@ namespace MuPdf
             this.pdfPanel.OpenFile(filepath, password);
             this.pdfPanel.innerPanel.imageProvider.FileChanged += ImageProvider_FileChanged;
 
-            foreach (var ss in ReadAllOutline(this.pdfPanel.Outlines))
+            foreach (var outline in ReadAllOutline(this.pdfPanel.Outlines))
             {
                 // Only nodes with children are expanded, and only down to ExpandedBookmarkLevel; a
                 // level of 0 or less leaves every node collapsed.
-                ss.IsExpanded = (ss.Items.Count > 0 && ss.Level <= this.ExpandedBookmarkLevel);
+                outline.IsExpanded = (outline.Items.Count > 0 && outline.Level <= this.ExpandedBookmarkLevel);
             }
 
             this.treBookmark.ItemsSource = this.pdfPanel.Outlines;
@@ -75,9 +75,9 @@ namespace MuPdf
             // reopen the closed document.
             if (!this.pdfPanel.Wrapper.IsEnabled) return;
             this.pdfPanel.OpenFile((this.pdfPanel.CurrentSource as FileSource).Filename, this.pdfPanel.CurrentPassword);
-            foreach (var ss in ReadAllOutline(this.pdfPanel.Outlines))
+            foreach (var outline in ReadAllOutline(this.pdfPanel.Outlines))
             {
-                ss.IsExpanded = (ss.Items.Count > 0 && ss.Level <= this.ExpandedBookmarkLevel);
+                outline.IsExpanded = (outline.Items.Count > 0 && outline.Level <= this.ExpandedBookmarkLevel);
             }
 
             this.treBookmark.ItemsSource = this.pdfPanel.Outlines;
