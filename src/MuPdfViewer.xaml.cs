@@ -46,8 +46,7 @@ namespace MuPdf
 
         public void OpenFile(string filepath, string password = null)
         {
-            FileInfo fi = new FileInfo(filepath);
-            if (fi.Length < 10) throw new Exception("文档不符合PDF格式规范");
+            if (new FileInfo(filepath).Length < 10) throw new Exception("文档不符合PDF格式规范");
             this.pdfPanel.Wrapper.IsEnabled = true;
             this.pdfPanel.OpenFile(filepath, password);
             this.pdfPanel.innerPanel.imageProvider.FileChanged += ImageProvider_FileChanged;
